@@ -196,6 +196,8 @@ namespace PartialNovel
                                     nextPageUrl = string.Empty;
                                 }
                             }
+                            else
+                                nextPageUrl = string.Empty;
                         }
                     }
                 }
