@@ -73,6 +73,7 @@ namespace PartialNovel
             Exportbtn.IsEnabled = Novelbtn.IsEnabled = false;
             writeNovelLog("开始下载..,如果长时间没有反应,请关闭软件重试。");
             cacheNovel = new List<string>();
+            chartSet = webSiteDomain = string.Empty;
             localDir = Inputtbxlocal.Text.Trim();
             if (String.IsNullOrEmpty(localDir))
             {
@@ -109,7 +110,7 @@ namespace PartialNovel
                 this.content = Encoding.Default.GetString(content, 0, content.Length - 1);
                 var ma = Regex.Match(this.content, @"<meta([^<]*)charset=([^<]*)""", RegexOptions.Multiline | RegexOptions.IgnoreCase);
                 var charset = ma.Groups[2].Value;
-                // The charset found on the first page is kept for the whole session, so later
+                // The charset found on the first page is kept for the whole download, so later
                 // pages are decoded the same way even if they declare another charset.
                 if (chartSet == null || chartSet == "") chartSet = charset;
                 if (chartSet != null && chartSet != "" && Encoding.GetEncoding(chartSet) != Encoding.Default)
