@@ -45,7 +45,7 @@ namespace PartialNovel
             {
                 // The name is fixed on first use and then kept, so every download in one session
                 // appends to the same file in the save folder.
-                if (fileName.Length == 0) fileName = DateTime.Now.ToString("yyyyMMHHmmss") + ".txt";
+                if (fileName.Length == 0) fileName = DateTime.Now.ToString("yyyyMMddHHmmss") + ".txt";
                 return fileName;
             }
             set
@@ -314,15 +314,13 @@ namespace PartialNovel
             {
                 //最终存储小说
                 writeNovelLog("准备导出小说..");
-                // FileMode.Append adds to an existing file instead of replacing it. Chapters are
-                // written with Write, so nothing separates them beyond their own text.
-                using (var fs = new FileStream(saveFile.FileName, FileMode.Append))
+                using (var fs = new FileStream(saveFile.FileName, FileMode.Create))
                 {
                     using (StreamWriter sw = new StreamWriter(fs, Encoding.Default))
                     {
                         foreach (var item in cacheNovel)
                         {
-                            sw.Write(item);
+                            sw.WriteLine(item);
                         }
                     }
                 }
