@@ -87,15 +87,21 @@ namespace PartialNovel
             FileExtension.Update(Inputtbx.Text);
             var url = Inputtbx.Text;
             // The download runs off the UI thread, so every UI update goes through the Dispatcher
-            // in writeNovelLog and downloadFinish.
-            Task.Factory.StartNew(() => downLoadNovel(null, url));
+            // in writeNovelLog and downloadFinish. An error ends it with its message and turns the
+            // buttons back on.
+            Task.Factory.StartNew(() => downLoadNovel(null, url)).ContinueWith(t =>
+            {
+                writeNovelLog("下载出错:" + t.Exception.GetBaseException().Message);
+                Dispatcher.Invoke(new Action(() => Exportbtn.IsEnabled = Novelbtn.IsEnabled = true));
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
         /// <summary>
-        /// Handles one page and then calls itself for the next page. bytes holds that page when the
-        /// previous call already fetched it; null means fetch url here.
+        /// Handles one page and then goes back to nextChapter for the next page. bytes holds that
+        /// page when the previous page already fetched it; null means fetch url here.
         /// </summary>
         private void downLoadNovel(byte[] bytes, string url)
         {
+            nextChapter:
             this.title = string.Empty;
             nextPageUrl = string.Empty;
             content = string.Empty;
@@ -107,18 +113,19 @@ namespace PartialNovel
                 {
                     content = httpClient.GetByteArrayAsync(url).Result;
                 }
-                this.content = Encoding.Default.GetString(content, 0, content.Length - 1);
-                var ma = Regex.Match(this.content, @"<meta([^<]*)charset=([^<]*)""", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+                if (content.Length == 0) throw new HttpRequestException("页面为空:" + url);
+                this.content = Encoding.Default.GetString(content, 0, content.Length);
+                var ma = Regex.Match(this.content, @"<meta([^<]*)charset=""?([^<""]*)""", RegexOptions.Multiline | RegexOptions.IgnoreCase);
                 var charset = ma.Groups[2].Value;
                 // The charset found on the first page is kept for the whole download, so later
                 // pages are decoded the same way even if they declare another charset.
                 if (chartSet == null || chartSet == "") chartSet = charset;
                 if (chartSet != null && chartSet != "" && Encoding.GetEncoding(chartSet) != Encoding.Default)
-                    this.content = Encoding.GetEncoding(chartSet).GetString(content, 0, content.Length - 1);
+                    this.content = Encoding.GetEncoding(chartSet).GetString(content, 0, content.Length);
             }
-            catch (Exception _)
+            catch (Exception _) when (this.content.Length > 0)
             {
-                /* Ignore */
+                /* An unknown charset keeps the default decoding; a page that was not read ends the download */
             }
             if (webSiteDomain.Length == 0)
             {
@@ -167,8 +174,9 @@ namespace PartialNovel
             }
             bytes = null;
             // Next-page patterns are tried in order until one gives a URL. Only URLs ending in
-            // "html" are accepted. The page is fetched here so the recursive call receives its
+            // "html" are accepted. The page is fetched here so the next pass receives its
             // bytes.
+            Exception nextPageError = null;
             for (var i = 0; i < nextPagePatterns.Length; i++)
             {
                 if (nextPageUrl.Length == 0)
@@ -178,13 +186,14 @@ namespace PartialNovel
                     {
                         foreach (Group gp in nextPage.Groups)
                         {
-                            if (nextPageUrl.StartsWith("/")) nextPageUrl = nextPageUrl.Substring(1);
+                            // A link that starts with '/' is joined to the site's root, not to its folder.
+                            var linkBase = gp.Value.StartsWith("/") ? new Uri(url).GetLeftPart(UriPartial.Authority) : webSiteDomain;
                             if (!gp.Value.EndsWith("\""))
                             {
-                                nextPageUrl = webSiteDomain + gp.Value;
+                                nextPageUrl = linkBase + gp.Value;
                             }
                             else
-                                nextPageUrl = webSiteDomain + gp.Value.Substring(0, gp.Value.Length - 1);
+                                nextPageUrl = linkBase + gp.Value.Substring(0, gp.Value.Length - 1);
                             if (nextPageUrl.EndsWith("html"))
                             {
                                 try
@@ -192,8 +201,9 @@ namespace PartialNovel
                                     bytes = httpClient.GetByteArrayAsync(nextPageUrl).Result;
                                     break;
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
+                                    nextPageError = ex;
                                     nextPageUrl = string.Empty;
                                 }
                             }
@@ -242,11 +252,13 @@ namespace PartialNovel
                 if (nextPageUrl.Length > 0)
                 {
                     writeNovelLog("下一页:" + nextPageUrl);
-                    // Recursion depth grows by one for each chapter.
-                    downLoadNovel(bytes, nextPageUrl);
+                    url = nextPageUrl;
+                    goto nextChapter;
                 }
                 else
                 {
+                    // A next page that was found but could not be fetched ends the download with its error.
+                    if (nextPageError != null) throw nextPageError;
                     downloadFinish();
                 }
             }
@@ -304,7 +316,7 @@ namespace PartialNovel
             {
                 DefaultExt = "txt",
                 AddExtension = true,
-                Filter = @"*.txt|.txt",
+                Filter = @"*.txt|*.txt",
                 OverwritePrompt = true,
                 CheckPathExists = true,
                 Title = "导出小说"
@@ -353,7 +365,7 @@ namespace PartialNovel
 
         private void Window_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            DragMove();
+            if (e.ChangedButton == MouseButton.Left) DragMove();
         }
 
         private void ___Click(object sender, RoutedEventArgs e)
