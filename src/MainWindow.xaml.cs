@@ -8,8 +8,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Text;
-using RichTextBox = System.Windows.Controls.RichTextBox;
-using MessageBox = System.Windows.MessageBox;
 using Microsoft.Win32;
 using System.Text.RegularExpressions;
 
@@ -123,7 +121,7 @@ namespace PartialNovel
                 if (chartSet != null && chartSet != "" && Encoding.GetEncoding(chartSet) != Encoding.Default)
                     this.content = Encoding.GetEncoding(chartSet).GetString(content, 0, content.Length);
             }
-            catch (Exception _) when (this.content.Length > 0)
+            catch (Exception) when (this.content.Length > 0)
             {
                 /* An unknown charset keeps the default decoding; a page that was not read ends the download */
             }
@@ -311,7 +309,6 @@ namespace PartialNovel
 
         private void exportNovel()
         {
-            var fileDir = Environment.CurrentDirectory;
             var saveFile = new SaveFileDialog()
             {
                 DefaultExt = "txt",
