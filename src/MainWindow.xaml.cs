@@ -217,16 +217,16 @@ namespace PartialNovel
             }
             // A chapter is a repeat if its title plus body equals one already collected this run.
             // This ends the loop when a site links back to an earlier page.
-            var isAdd = false;
+            var isRepeat = false;
             cacheNovel.ForEach(
                 p =>
                 {
                     if (p == this.title + novelInfo)
                     {
-                        isAdd = true;
+                        isRepeat = true;
                     }
                 });
-            if (!isAdd)
+            if (!isRepeat)
             {
                 if (this.title.Length > 0)
                 {
