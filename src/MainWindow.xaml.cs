@@ -22,7 +22,7 @@ namespace PartialNovel
     {
         HttpClient httpClient = new HttpClient();
         private string content = string.Empty;
-        private string chartSet = string.Empty;
+        private string charSet = string.Empty;
         private string novelInfo = string.Empty;
         private string webSiteDomain = string.Empty;
         private string title = string.Empty;
@@ -71,7 +71,7 @@ namespace PartialNovel
             Exportbtn.IsEnabled = Novelbtn.IsEnabled = false;
             writeNovelLog("开始下载..,如果长时间没有反应,请关闭软件重试。");
             cacheNovel = new List<string>();
-            chartSet = webSiteDomain = string.Empty;
+            charSet = webSiteDomain = string.Empty;
             localDir = Inputtbxlocal.Text.Trim();
             if (String.IsNullOrEmpty(localDir))
             {
@@ -117,9 +117,9 @@ namespace PartialNovel
                 var charset = ma.Groups[2].Value;
                 // The charset found on the first page is kept for the whole download, so later
                 // pages are decoded the same way even if they declare another charset.
-                if (chartSet == null || chartSet == "") chartSet = charset;
-                if (chartSet != null && chartSet != "" && Encoding.GetEncoding(chartSet) != Encoding.Default)
-                    this.content = Encoding.GetEncoding(chartSet).GetString(content, 0, content.Length);
+                if (charSet == null || charSet == "") charSet = charset;
+                if (charSet != null && charSet != "" && Encoding.GetEncoding(charSet) != Encoding.Default)
+                    this.content = Encoding.GetEncoding(charSet).GetString(content, 0, content.Length);
             }
             catch (Exception) when (this.content.Length > 0)
             {
